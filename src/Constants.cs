@@ -2,7 +2,10 @@ namespace Daltedor.Rhino;
 
 internal static class Constants
 {
-    public const string DaltedorUrl = "https://app.render.example";
+    /// <summary>
+    /// The service's base address; the environment variable DALTEDOR_URL overrides it.
+    /// </summary>
+    public static readonly string DaltedorUrl = Environment.GetEnvironmentVariable("DALTEDOR_URL") ?? "https://app.render.example";
     /// <summary>
     /// Upper bound in bytes (200 MB) for a built GLB; larger bundles fail locally with status 413
     /// before any upload URL is requested.

@@ -8,7 +8,7 @@ public readonly record struct ExportSettings(ExportScope Scope, int WebpQuality 
     public bool IsImage => Scope == ExportScope.Image;
 
     /// <summary>
-    /// Full counts as a model export too, so both build a 3D bundle.
+    /// Selected and Visible both build a 3D bundle.
     /// </summary>
-    public bool IsModel => Scope is ExportScope.Model or ExportScope.Full;
+    public bool IsModel => Scope is ExportScope.Selected or ExportScope.Visible;
 }

@@ -53,7 +53,7 @@ public sealed record BuildIdentity(string AddonVersion, string HostVersion, stri
     {
         // The user id is escaped separately because it comes from outside Pairs and could contain
         // & or =.
-        return $"https://app.assethub.example/login?eid={Uri.EscapeDataString(userUniqueId)}&{QueryString()}";
+        return $"{Constants.DaltedorUrl}/login?eid={Uri.EscapeDataString(userUniqueId)}&{QueryString()}";
     }
 
     private IEnumerable<KeyValuePair<string, string>> Pairs()

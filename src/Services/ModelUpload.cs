@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Daltedor.Rhino.Models;
 
 namespace Daltedor.Rhino.Services;
 
@@ -275,7 +274,7 @@ internal static class ModelUpload
     /// <summary>
     /// Parses the status envelope's payload. Unknown <c>status</c>/<c>linkage</c> values and a
     /// malformed <c>targetProject</c> degrade toward "ok" rather than failing the whole parse — only a
-    /// body that isn't JSON at all returns null.
+    /// body that isn't a JSON object, or a field of the wrong kind, returns null.
     /// </summary>
     internal static AddonStatusResult? ParseAddonStatus(string body)
     {
@@ -285,7 +284,7 @@ internal static class ModelUpload
             var data = document.RootElement;
 
             // A missing or non-string-null value becomes "" and then "unknown"; a non-string value
-            // makes GetString throw InvalidOperationException, which is not caught below.
+            // makes GetString throw InvalidOperationException, which the catch below turns into null.
             var linkage = NormalizeLinkage(
                 data.TryGetProperty("linkage", out var linkageEl) ? linkageEl.GetString() ?? string.Empty : string.Empty);
             // Missing or unrecognised status falls back to "ok", so a server that adds a new value
@@ -299,8 +298,9 @@ internal static class ModelUpload
 
             return new AddonStatusResult(linkage, status, latestVersion, message, target);
         }
-        catch (JsonException ex)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
+            // InvalidOperationException: a body that is not an object, or a field of the wrong kind.
             Log.Warn("Addon status parse failed: " + ex.Message);
             return null;
         }
@@ -424,11 +424,11 @@ internal static class ModelUpload
                 data.TryGetProperty("existingAssetId", out var id))
             {
                 // A non-string existingAssetId makes GetString throw InvalidOperationException,
-                // which this catch does not cover.
+                // which the catch below covers.
                 return id.GetString() ?? string.Empty;
             }
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             // Non-JSON or unexpected-shape 409 body: fall through to the empty string.
         }
@@ -440,6 +440,6 @@ internal static class ModelUpload
     {
         // Control calls use the short control timeout; only the blob PUT gets the longer upload
         // timeout.
-        return new HttpClient { BaseAddress = new Uri("https://app.daltedor.example"), Timeout = Constants.ControlTimeout };
+        return new HttpClient { BaseAddress = new Uri(Constants.DaltedorUrl), Timeout = Constants.ControlTimeout };
     }
 }

@@ -27,6 +27,12 @@ public sealed class UploadConflictException : Exception
 
 public sealed class UploadHttpException : Exception
 {
+    public UploadHttpException(int status)
+        : base($"Upload failed ({status})")
+    {
+        Status = status;
+    }
+
     public int Status { get; }
 }
 

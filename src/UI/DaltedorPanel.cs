@@ -619,12 +619,12 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
     /// <summary>Callout Open-in-DALTEDOR link — the banner's per-asset URL.</summary>
     private void OpenInDaltedor()
     {
-        if (!string.IsNullOrEmpty(_banner?.WebUrl)) Platform.OpenUrl(_banner.WebUrl);
+        if (!string.IsNullOrEmpty(_banner?.WebUrl)) Services.Platform.OpenUrl(_banner.WebUrl);
     }
 
     private void OpenUpgrade()
     {
-        if (!string.IsNullOrEmpty(_version.UpgradeUrl)) Platform.OpenUrl(_version.UpgradeUrl);
+        if (!string.IsNullOrEmpty(_version.UpgradeUrl)) Services.Platform.OpenUrl(_version.UpgradeUrl);
     }
 
     // ---- Linking (browser handoff + confirmation poll) --------------------
@@ -647,7 +647,7 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
         _sessionUnauthorized = false;
 
         var build = BuildIdentity.Snapshot();
-        Platform.OpenUrl(build.LoginUrl(_prefs.UserUniqueId));
+        Services.Platform.OpenUrl(build.LoginUrl(_prefs.UserUniqueId));
 
         StartLinkConfirmation();
         // Re-clicking Open browser while already Linking restarts the deadline and re-renders the
@@ -1090,10 +1090,10 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
         }
         if (!job.Done)
         {
-            // Normalizing and Encoding are the 3D build phases, so they update the Exporting
-            // card's bar; any other unfinished phase, or any image job, means bytes are going out,
-            // so the card flips to Uploading once.
-            if (job.Kind != ExportScope.Image && job.Phase is UploadPhase.Normalizing or UploadPhase.Encoding)
+            // Building is the 3D build phase, so it updates the Exporting card's bar; any other
+            // unfinished phase, or any image job, means bytes are going out, so the card flips to
+            // Uploading once.
+            if (job.Kind != ExportScope.Image && job.Phase is UploadPhase.Building)
             {
                 UpdateBuildProgress(job);
             }

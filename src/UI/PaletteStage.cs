@@ -13,19 +13,6 @@ namespace Daltedor.Rhino.UI
     }
 
     /// <summary>
-    /// Members are listed in upload order, from Queued through Done.
-    /// </summary>
-    public enum UploadPhase
-    {
-        Queued,
-        Building,
-        RequestingUrl,
-        SendingBytes,
-        Finalizing,
-        Done,
-    }
-
-    /// <summary>
     /// Ok comes first and is the default value of an unset gate.
     /// </summary>
     public enum VersionGate

@@ -36,7 +36,7 @@ public sealed class UploadJob
     public string? ImageDataUrl { get; init; }
 
     /// <summary>3D metadata to attach (3D jobs only).</summary>
-    public ProjectIdentity? Identity { get; init; }
+    public ProjectIdentity Identity { get; init; }
 
     /// <summary>Optional asset the upload should target (3D jobs only).</summary>
     public string? ExistingAssetId { get; init; }
