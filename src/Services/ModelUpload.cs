@@ -197,6 +197,7 @@ internal static class ModelUpload
                 new { objectId, versionId, thumbnailDataUrl },
                 build);
             using var request = ApiRequest(HttpMethod.Post, "/api/v1/3d/upload-thumbnail", apiKey, JsonBody(body));
+            Log.Info($"→ {request.Method} {request.RequestUri}");
             // Sent directly rather than through SendJsonAsync, so a 409 here is logged like any
             // other failure instead of raising UploadConflictException.
             using var response = await ControlClient.SendAsync(request, ct).ConfigureAwait(false);

@@ -95,7 +95,7 @@ public static class HeadlessLoop
         }
     }
 
-    /// <summary>Runs the action on the loop's thread and waits for it.</summary>
+    /// <summary>Runs the action on the loop's thread and waits for it; what it throws is thrown here.</summary>
     public static void Send(Action action)
     {
         if (s_thread == null || s_thread == Thread.CurrentThread)
@@ -104,18 +104,24 @@ public static class HeadlessLoop
             return;
         }
         using var done = new ManualResetEventSlim();
+        Exception failure = null;
         Post(() =>
         {
             try
             {
                 action();
             }
-            finally
+            catch (Exception x)
             {
-                done.Set();
+                failure = x;
             }
+            done.Set();
         });
         done.Wait();
+        if (failure != null)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(failure);
+        }
     }
 
     internal static void StartTimer(UITimer timer)
