@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Daltedor.Rhino.Services;
+using Daltedor.Rhino.UI;
 using Eto.Forms;
 using Rhino;
 using Rhino.Display;
@@ -60,6 +61,11 @@ public class JobTests
         Assert.All(opened, url => Assert.Contains("eid=" + id, url));
         Thread.Sleep(3000);
         Assert.Contains("Waiting for confirmation…", Screen());
+        // Five minutes on.
+        Ui(() => typeof(DaltedorPanel).GetField("_linkConfirmDeadlineUtc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(global::Rhino.UI.Panels.GetPanel(DaltedorPanel.PanelId), DateTime.UtcNow));
+        WaitFor("Still waiting. Finish connecting, then choose Open browser — or Cancel.");
+        Type("Open browser");
         Http.GetStringAsync(opened.Last()).Wait();
         WaitFor("● Connected");
         WaitFor("Uploads to Demo Project");
