@@ -36,6 +36,7 @@ internal static class Harness
     {
         Home = Directory.CreateTempSubdirectory("daltedor-home-").FullName;
         Directory.CreateDirectory(Path.Combine(Home, ".rhino"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Home, recursive: true);
         Environment.SetEnvironmentVariable("HOME", Home);
         var browser = Path.Combine(Home, "bin", "xdg-open");
         Directory.CreateDirectory(Path.GetDirectoryName(browser)!);
