@@ -94,7 +94,8 @@ public class GlbExporterTests
         doc.Objects.Add(new RhinoObject(new SubD(Quad(30))));
         doc.Objects.Add(new RhinoObject(new Surface(Quad(40))));
         doc.Objects.Add(new RhinoObject(Quad(50)) { IsHidden = true });
-        var inner = new InstanceDefinition("inner", new RhinoObject(Quad(0)));
+        var blockMesh = Quad(0);
+        var inner = new InstanceDefinition("inner", new RhinoObject(blockMesh));
         var outer = new InstanceDefinition("outer", new InstanceObject(inner, Transform.Translation(1, 0, 0)));
         doc.Objects.Add(new InstanceObject(outer, Transform.Scale(2)));
 
@@ -106,7 +107,7 @@ public class GlbExporterTests
         Assert.Equal(new[] { 0, 1, 2, 0, 2, 3 }, scene.Meshes[0].Indices);
         Assert.Equal(new[] { 0f, 0f, 1f }, scene.Meshes[0].Normals[..3]);
         Assert.Equal(new[] { 2f, 0f, 0f }, scene.Meshes[^1].Positions[..3]);
-        Assert.Equal(0f, inner.GetObjects()[0].Geometry is Mesh source ? source.Vertices[0].X : -1);
+        Assert.Equal(0f, blockMesh.Vertices[0].X);
 
         plain.Select(true);
         Assert.Single(Extract(doc, ExportScope.Selected).Meshes);
