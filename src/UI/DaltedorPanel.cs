@@ -854,6 +854,8 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
                 // surface, and an upload's own Unauthorized result signs out through OnUploadDone.
                 if (_stage is PaletteStage.Ready or PaletteStage.Exporting)
                 {
+                    // A running job is cancelled first, so its poll can't flip the stage to Uploading.
+                    if (_activeJob != null) CancelExport();
                     _sessionUnauthorized = true;
                     _banner = null;
                     ResetTarget();
@@ -1296,6 +1298,8 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
     public void PanelShown(uint documentSerialNumber, ShowPanelReason reason)
     {
         HookHostEvents();
+        // PanelClosing stopped the job poll; a job still running is polled again.
+        if (_activeJob != null) StartJobPoll();
         // Re-read the saved state when the panel shows in a resting stage.
         if (_stage == PaletteStage.SignedOut || _stage == PaletteStage.Ready)
         {
@@ -1327,6 +1331,7 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
         // Detach and stop everything that could call back into this panel after it closes.
         RhinoApp.Idle -= OnIdleStartWork;
         _exportCts?.Dispose();
+        _exportCts = null;
         _jobPollTimer?.Stop();
         _jobPollTimer?.Dispose();
         _jobPollTimer = null;

@@ -6,6 +6,7 @@ using Eto.Forms;
 using Rhino;
 using Rhino.Display;
 using Rhino.Runtime;
+using Rhino.UI;
 using RhinoHost;
 using SharpGLTF.Schema2;
 using Xunit;
@@ -182,6 +183,10 @@ public class JobTests
         Assert.Equal(16, model.LogicalMeshes.Single().Primitives.Sum(p => p.GetTriangleIndices().Count()));
         Assert.Equal(2, model.LogicalMaterials.Count);
         Assert.True(model.LogicalImages.Single().Content.IsWebp);
+
+        // The panel closed and reopened while the upload runs still shows its result.
+        ReopenThePanelDuringTheExport("Update", "");
+        WaitFor("Uploaded as 'house'  ·  version 3");
     }
 
     [Fact]
@@ -238,6 +243,10 @@ public class JobTests
         });
         Thread.Sleep(500);
         Assert.Contains("[ Export ]", WaitFor("Choose what to export:"));
+
+        // Cancel after the panel was closed and reopened during the export.
+        ReopenThePanelDuringTheExport("Export", "Cancel");
+        Assert.Contains("[ Export ]", WaitFor("Choose what to export:"));
         Assert.DoesNotContain("upload-url", File.ReadAllText(LogFile).Split("plug-in loading").Last());
     }
 
@@ -281,5 +290,38 @@ public class JobTests
             Assert.Contains(log, line => line.Contains(step));
         }
         Assert.DoesNotContain(log, line => line.Contains(Setting("userUniqueId")) || line.Contains("base64"));
+    }
+
+    /// <summary>
+    /// Clicks the button and, once its export job runs, closes and reopens the panel as Rhino lets
+    /// the user, then types the next line.
+    /// </summary>
+    private static void ReopenThePanelDuringTheExport(string button, string next)
+    {
+        Exception failure = null;
+        using var done = new ManualResetEventSlim();
+        EventHandler reopen = null;
+        reopen = (_, _) =>
+        {
+            RhinoApp.Idle -= reopen;
+            try
+            {
+                ((IPanel)Panels.GetPanel(DaltedorPanel.PanelId)).PanelClosing(0, false);
+                Program.Handle("Daltedor");
+                Program.Handle(next);
+            }
+            catch (Exception x)
+            {
+                failure = x;
+            }
+            done.Set();
+        };
+        Ui(() =>
+        {
+            Program.Handle(button);
+            RhinoApp.Idle += reopen;
+        });
+        done.Wait();
+        Assert.Null(failure);
     }
 }
