@@ -82,7 +82,7 @@ internal static class ModelUpload
         if (string.IsNullOrEmpty(sourceFileHash))
             return Array.Empty<LookupAsset>();
 
-        var path = "/api/v1/3d/lookup?sourceFileHash=" + Uri.EscapeDataString(sourceFileHash);
+        var path = Constants.LookupPath + "?sourceFileHash=" + Uri.EscapeDataString(sourceFileHash);
         using var request = ApiRequest(HttpMethod.Get, path, apiKey);
         var response = await SendJsonAsync<LookupResponse>(request, ct).ConfigureAwait(false);
         // A 2xx body that deserializes to null, or carries no assets array, is treated as "no
@@ -106,14 +106,14 @@ internal static class ModelUpload
         {
             name,
             mimeType = ".glb",
-            source = "rhino",
+            source = Constants.SourceTag,
             sourceFileHash = identity.SourceFileHash,
             sourceFileName = identity.SourceFileName,
             existingAssetId,
         }, build);
         Log.Info($"upload-url body: {body}");
 
-        using var request = ApiRequest(HttpMethod.Post, "/api/v1/3d/upload-url", apiKey, JsonBody(body));
+        using var request = ApiRequest(HttpMethod.Post, Constants.UploadUrlPath, apiKey, JsonBody(body));
 
         // SendJsonAsync throws UploadConflictException on a 409 carrying data.existingAssetId,
         // surfaced to the commit path so it can offer the new-vs-reuse choice.
@@ -126,7 +126,7 @@ internal static class ModelUpload
     public static async Task PutGlbToAzureAsync(string uploadUrl, byte[] glbBytes, CancellationToken ct = default)
     {
         // 200 MB guard so the user gets the friendly status mapping before Azure does.
-        if (glbBytes.Length > 200_000_000L)
+        if (glbBytes.Length > Constants.MaxAddon3dFileSize)
             throw new UploadHttpException(413);
 
         // The whole GLB is held in memory and sent in one PUT, so the 200 MB guard above also
@@ -170,7 +170,7 @@ internal static class ModelUpload
             id = minted.Id,
             storageFilename = minted.StorageFilename,
             versionNumber = minted.VersionNumber,
-            source = "rhino",
+            source = Constants.SourceTag,
             name,
             sourceFileHash = identity.SourceFileHash,
             sourceFileName = identity.SourceFileName,
@@ -178,7 +178,7 @@ internal static class ModelUpload
         }, build);
         Log.Info($"upload-complete body: {body}");
 
-        using var request = ApiRequest(HttpMethod.Post, "/api/v1/3d/upload-complete", apiKey, JsonBody(body));
+        using var request = ApiRequest(HttpMethod.Post, Constants.UploadCompletePath, apiKey, JsonBody(body));
 
         return await SendJsonAsync<CompleteResponse>(request, ct).ConfigureAwait(false)
                ?? throw new UploadHttpException(0);
@@ -196,7 +196,7 @@ internal static class ModelUpload
             var body = ComposeJson(
                 new { objectId, versionId, thumbnailDataUrl },
                 build);
-            using var request = ApiRequest(HttpMethod.Post, "/api/v1/3d/upload-thumbnail", apiKey, JsonBody(body));
+            using var request = ApiRequest(HttpMethod.Post, Constants.UploadThumbnailPath, apiKey, JsonBody(body));
             Log.Info($"→ {request.Method} {request.RequestUri}");
             // Sent directly rather than through SendJsonAsync, so a 409 here is logged like any
             // other failure instead of raising UploadConflictException.
@@ -219,7 +219,7 @@ internal static class ModelUpload
         // Metadata only — never the dataUrl bytes (which would be ~MBs of base64 in the log).
         Log.Info($"image POST: name='{name}', source='rhino', " +
                  $"build={build.ReportedVersion}/{build.Os}, dataUrl={imageDataUrl.Length} chars");
-        using var request = ApiRequest(HttpMethod.Post, "/api/v1/images", apiKey,
+        using var request = ApiRequest(HttpMethod.Post, Constants.ImagesPath, apiKey,
             JsonBody(BuildImageBody(imageDataUrl, name, build)));
         return await SendJsonAsync<ImageResponse>(request, ct).ConfigureAwait(false)
                ?? throw new UploadHttpException(0);
@@ -229,7 +229,7 @@ internal static class ModelUpload
     /// Raw JSON for an image upload, tagged with this client's <c>source</c>.
     /// </summary>
     internal static string BuildImageBody(string imageDataUrl, string name, BuildIdentity build) =>
-        ComposeJson(new { imageDataUrl, name, source = "rhino" }, build);
+        ComposeJson(new { imageDataUrl, name, source = Constants.SourceTag }, build);
 
     // ---- Addon status (GET /api/v1/addon/status) ---------------------
 
@@ -242,7 +242,7 @@ internal static class ModelUpload
     {
         // Relative path, sent on ControlClient; the build fields travel in the query string
         // because this is a GET with no body.
-        var path = "/api/v1/addon/status?" + build.QueryString();
+        var path = Constants.AddonStatusPath + "?" + build.QueryString();
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, path);
