@@ -441,18 +441,15 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
                 return;
 
             case PaletteStage.Failure:
-            {
-                var reason = _failureMessage;
                 ApplyStageView(new StageView(
                     Status: StatusConnected,
                     ShowDisconnect: true,
                     ShowAccountRows: true,
                     Header: "Export failed.",
-                    Slot3: Slot3.Body, Body: reason,
+                    Slot3: Slot3.Body, Body: _failureMessage,
                     SecondaryA: "Back",
                     Primary: "Try again"));
                 return;
-            }
 
             case PaletteStage.Replace:
                 ApplyStageView(new StageView(
@@ -1007,8 +1004,7 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
                 {
                     scene = GlbExporter.Extract(
                         doc, settings,
-                        new ProgressSink((current, total) =>
-                            ShowExportProgress(current, total, "Reading geometry…")),
+                        (current, total) => ShowExportProgress(current, total, "Reading geometry…"),
                         token);
                 }
                 finally

@@ -263,7 +263,7 @@ internal static class UploadPipeline
         try
         {
             minted = await ModelUpload.RequestUploadUrlAsync(
-                job.ApiKey, job.Identity!, job.DisplayNameFallback,
+                job.ApiKey, job.Identity, job.DisplayNameFallback,
                 existingAssetId, job.Build, ct).ConfigureAwait(false);
         }
         catch (UploadConflictException second)
@@ -274,7 +274,7 @@ internal static class UploadPipeline
             // The winner's id also flows into CompleteUploadAsync below.
             existingAssetId = second.ExistingAssetId;
             minted = await ModelUpload.RequestUploadUrlAsync(
-                job.ApiKey, job.Identity!, job.DisplayNameFallback,
+                job.ApiKey, job.Identity, job.DisplayNameFallback,
                 existingAssetId, job.Build, ct).ConfigureAwait(false);
         }
 
@@ -284,7 +284,7 @@ internal static class UploadPipeline
 
         job.Phase = UploadPhase.Finalizing;
         return await ModelUpload.CompleteUploadAsync(
-            job.ApiKey, minted, job.Identity!, job.DisplayNameFallback,
+            job.ApiKey, minted, job.Identity, job.DisplayNameFallback,
             existingAssetId ?? minted.ExistingAssetId, job.Build, ct)
             .ConfigureAwait(false);
     }

@@ -6,7 +6,6 @@ using SharpGLTF.Materials;
 using SharpGLTF.Memory;
 using SharpGLTF.Scenes;
 using SharpGLTF.Schema2;
-using SharpGLTF.Transforms;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats;
 using SixLabors.ImageSharp.Formats.Webp;
@@ -65,7 +64,7 @@ var material = pod.MaterialIndex >= 0 && pod.MaterialIndex < materials.Count
         // it is set again on the root nodes after conversion to the glTF model.
 var scene3D = new SceneBuilder();
 var rootMatrix = RootMatrix(scene.UnitsToMeters);
-scene3D.AddRigidMesh(group, (AffineTransform)rootMatrix);
+scene3D.AddRigidMesh(group, rootMatrix);
 
 var model = scene3D.ToGltf2();
 ForceRootNodeMatrix(model, rootMatrix);
