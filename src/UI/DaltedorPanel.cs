@@ -291,16 +291,16 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
             _bodyStack.Items.Add(_subSlot);
         }
 
-        switch (view.Slot3)
+        switch (view.BodyContent)
         {
-            case Slot3.Body:
+            case BodyContent.Body:
                 _bodySlot.Text = view.Body ?? string.Empty;
                 _bodyStack.Items.Add(_bodySlot);
                 break;
-            case Slot3.Radios:
+            case BodyContent.Radios:
                 _bodyStack.Items.Add(_radioPanel);
                 break;
-            case Slot3.Progress:
+            case BodyContent.Progress:
                 _bodyStack.Items.Add(_progress);
                 break;
         }
@@ -381,7 +381,7 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
         // A blocked version gate hides every region regardless of stage.
         if (_version.Gate == VersionGate.Blocked)
         {
-            // A default StageView has empty Status and Slot3.None, so only the notice is left, and
+            // A default StageView has empty Status and BodyContent.None, so only the notice is left, and
             // it shows Blocked messages because of the check above.
             ApplyStageView(new StageView());
             return;
@@ -400,7 +400,7 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
                 _sessionUnauthorized = false;
                 ApplyStageView(new StageView(
                     Status: "Not connected to DALTEDOR",
-                    Slot3: Slot3.Body, Body: reason,
+                    BodyContent: BodyContent.Body, Body: reason,
                     Primary: "Link account"));
                 return;
             }
@@ -425,7 +425,7 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
                     Status: StatusConnected,
                     ShowAccountRows: true,
                     Sub: "Preparing export…",
-                    Slot3: Slot3.Progress,
+                    BodyContent: BodyContent.Progress,
                     SecondaryA: "Cancel"));
                 return;
 
@@ -435,7 +435,7 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
                     Status: StatusConnected,
                     ShowAccountRows: true,
                     Sub: "Uploading to DALTEDOR…",
-                    Slot3: Slot3.Progress,
+                    BodyContent: BodyContent.Progress,
                     Primary: "Uploading…",
                     PrimaryEnabled: false));
                 return;
@@ -446,7 +446,7 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
                     ShowDisconnect: true,
                     ShowAccountRows: true,
                     Header: "Export failed.",
-                    Slot3: Slot3.Body, Body: _failureMessage,
+                    BodyContent: BodyContent.Body, Body: _failureMessage,
                     SecondaryA: "Back",
                     Primary: "Try again"));
                 return;
@@ -455,7 +455,7 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
                 ApplyStageView(new StageView(
                     Status: StatusConnected,
                     ShowAccountRows: true,
-                    Slot3: Slot3.Body, Body: $"'{_prefs.LastAssetName}' already exists in DALTEDOR.",
+                    BodyContent: BodyContent.Body, Body: $"'{_prefs.LastAssetName}' already exists in DALTEDOR.",
                     SecondaryA: "Back",
                     SecondaryB: "New copy",
                     Primary: "Replace existing"));
@@ -489,7 +489,7 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
             ShowAccountRows: true,
             ShowCallout: _banner != null,
             Header: "Choose what to export:",
-            Slot3: Slot3.Radios,
+            BodyContent: BodyContent.Radios,
             Hint: needsSelection ? "Select objects in a 3D view to enable export." : null,
             Primary: ComputePrimaryLabel(doc, scope, onThreeD),
             PrimaryEnabled: !needsSelection));
@@ -1343,9 +1343,9 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
     private sealed record ResultBanner(string Headline, string WebUrl, bool IsImage);
 
     /// <summary>
-    /// Body-slot content kind. Slot3.None leaves the body slot empty.
+    /// Body-slot content kind. BodyContent.None leaves the body slot empty.
     /// </summary>
-    private enum Slot3 { None, Body, Radios, Progress }
+    private enum BodyContent { None, Body, Radios, Progress }
 
     /// <summary>
     /// Per-stage view: which controls show and the text painted into them.
@@ -1358,7 +1358,7 @@ public sealed class DaltedorPanel : Eto.Forms.Panel, IPanel
         bool ShowCallout = false,
         string Header = null,
         string Sub = null,
-        Slot3 Slot3 = Slot3.None,
+        BodyContent BodyContent = BodyContent.None,
         string Body = null,
         string Hint = null,
         string SecondaryA = null,

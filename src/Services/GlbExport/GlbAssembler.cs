@@ -179,9 +179,9 @@ var uv = hasUvs
                 ? new Vector2(pod.TexCoords[v * 2], pod.TexCoords[v * 2 + 1])
                 : Vector2.Zero;
 
-var material = new VertexPositionNormal(position, normal);
+var geometry = new VertexPositionNormal(position, normal);
 var texture = new VertexTexture1(uv);
-return new VertexBuilder<VertexPositionNormal, VertexTexture1, VertexEmpty>(material, texture);
+return new VertexBuilder<VertexPositionNormal, VertexTexture1, VertexEmpty>(geometry, texture);
 }
 
     /// Everything in the group hangs off the Z-up→Y-up root node; instances and meshes sit
